@@ -399,9 +399,9 @@ namespace Garroria.Setup
                 key.SetValue("Publisher", "Garroria");
                 key.SetValue("DisplayIcon", exe + ",0");
                 key.SetValue("InstallLocation", folder);
-                // The path is quoted because the file name contains spaces.
-                key.SetValue("UninstallString", "\"" + uninstaller + "\"");
-                key.SetValue("QuietUninstallString", "\"" + uninstaller + "\"");
+                // The path is quoted because the file name contains spaces; /uninstall starts it in uninstall mode.
+                key.SetValue("UninstallString", "\"" + uninstaller + "\" /uninstall");
+                key.SetValue("QuietUninstallString", "\"" + uninstaller + "\" /uninstall");
                 key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
                 // EstimatedSize is stored in kilobytes as a DWORD. For example, 209,715,200 bytes
                 // becomes 204800.
