@@ -164,7 +164,6 @@ namespace Garroria.Setup
                 // If no install location is registered, the uninstaller assumes it is running from
                 // the install folder.
                 if (string.IsNullOrEmpty(installedAt)) installedAt = here;
-                var steps = Get<StackPanel>("Steps");
                 // The uninstaller has fewer pages, so its steps are renamed and its two spare dots hidden.
                 Get<TextBlock>("Step0").Text = "Remove";
                 Get<TextBlock>("Step1").Text = "Removing";
