@@ -385,11 +385,11 @@ namespace Garroria.Setup
             string uninstaller = Path.Combine(folder, UninstallerName);
 
             string shortcutDir = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-            string odbShortcut = Path.Combine(shortcutDir, AppName + ".lnk");
-            string odbDesktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), AppName + ".lnk");
+            string startMenuShortcut = Path.Combine(shortcutDir, AppName + ".lnk");
+            string desktopShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), AppName + ".lnk");
             // If an option is unticked, a shortcut left by an earlier install is deleted.
-            if (start) Shortcut(odbShortcut, exe, folder); else DeleteFile(odbShortcut);
-            if (desktop) Shortcut(odbDesktop, exe, folder); else DeleteFile(odbDesktop);
+            if (start) Shortcut(startMenuShortcut, exe, folder); else DeleteFile(startMenuShortcut);
+            if (desktop) Shortcut(desktopShortcut, exe, folder); else DeleteFile(desktopShortcut);
 
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RegKey))
             {
