@@ -298,8 +298,6 @@ namespace Garroria.Setup
             catch { return false; }
         }
 
-        // --- do the work ---------------------------------------------------------------------
-
         static void Progress(double fraction, string file) => Ui(() =>
         {
             // The bar value is clamped to 0–1 and then scaled by 1000, so 0.456 gives 456. The
